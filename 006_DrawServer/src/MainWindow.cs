@@ -49,7 +49,7 @@ namespace DrawServer {
 
                         // Broadcast that the client has permission to draw
                         Message allowDrawingMessage = new Message("AllowToDraw");
-                        _server.BroadcastMessage(allowDrawingMessage, null);
+                        _server.BroadcastMessage(allowDrawingMessage, (System.Collections.Generic.List<Connection>)null);
 
                         this.Dispatcher.Invoke(new Action(() => {
                             _clientsList.Items.Add(e.Connection);
@@ -79,7 +79,7 @@ namespace DrawServer {
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "MoveTelepointer":
-                        _server.BroadcastMessage(msg, null);
+                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
                         break;
                     case "ColorSelect":
                         int client = msg.GetIntField("client");
@@ -88,15 +88,15 @@ namespace DrawServer {
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "StartPath":
-                        _server.BroadcastMessage(msg, null);
+                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
                         _drawnPaths.Add(msg);
                         break;
                     case "ContinuePath":
-                        _server.BroadcastMessage(msg, null);
+                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
                         _drawnPaths.Add(msg);
                         break;
                     case "Clear":
-                        _server.BroadcastMessage(msg, null);
+                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
                         _drawnPaths.Clear();
                         break;
                     default:
