@@ -149,6 +149,7 @@ namespace iTransferrableClient
 
                 //enables typing messages and listens for ENTER or the SEND button
                 _messageText.IsEnabled = true;
+                _sendButton.IsEnabled = true;
                 // Handlers are attached here rather than in the constructor so sending is possible
                 // only after joining.
                 _messageText.KeyUp += new System.Windows.Input.KeyEventHandler(OnMessageEntered);
