@@ -124,8 +124,9 @@ namespace ChatClient
         private void OnUsernameEntered(object sender, System.Windows.Input.KeyEventArgs e)
         {
             // In WPF, Key.Enter and Key.Return are the same value, so both tests match the one
-            // key. KeyUp fires for every key, and only Enter commits the name.
-            if (e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return)
+            // key. KeyUp fires for every key, and only Enter commits the name, once discovery has
+            // set _connection.
+            if ((e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return) && _connection != null)
             {
                 _username = _usernameTextbox.Text;
                 _usernameTextbox.Visibility = System.Windows.Visibility.Hidden;
@@ -141,7 +142,6 @@ namespace ChatClient
                 // send that someone is online so that the server can track who's all online 
                 Message pose = new Message("UserOnline");
                 pose.AddField("username", _username);
-                // _connection must already be set by discovery by the time Enter is pressed here.
                 _connection.SendMessage(pose);
 
             }

@@ -139,8 +139,9 @@ namespace iTransferrableClient
         /// <param name="e">parameters associated with the event</param>
         private void OnUsernameEntered(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            // Check if [Enter] button is clicked when user is entering username
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            // Check if [Enter] button is clicked when user is entering username, once discovery
+            // has set _connection
+            if ((e.Key == Key.Return || e.Key == Key.Return) && _connection != null)
             {
                 // The name is taken as typed; an empty box still joins with an empty username.
                 _username = _usernameTextbox.Text;
