@@ -153,24 +153,27 @@ namespace DrawClient
 
                     // Called when the server allows this client to draw
                     case "AllowToDraw":
-                        // Clear button listener
-                        _clearButton.Click += OnClearButtonClick;
+                        Dispatcher.Invoke(new Action(() =>
+                        {
+                            // Clear button listener
+                            _clearButton.Click += OnClearButtonClick;
 
-                        // Set up draw listeners
-                        _drawingCanvas.MouseDown += OnMouseDown;
-                        _drawingCanvas.MouseMove += OnMouseMove;
+                            // Set up draw listeners
+                            _drawingCanvas.MouseDown += OnMouseDown;
+                            _drawingCanvas.MouseMove += OnMouseMove;
 
-                        // Slider listener
-                        _brushSlider.ValueChanged += OnThicknessChanged;
+                            // Slider listener
+                            _brushSlider.ValueChanged += OnThicknessChanged;
 
-                        // Set up color selectors
-                        _blackPalette.MouseLeftButtonUp += OnBlackSelect;
-                        _yellowPalette.MouseLeftButtonUp += OnYellowSelect;
-                        _brownPalette.MouseLeftButtonUp += OnBrownSelect;
-                        _redPalette.MouseLeftButtonUp += OnRedSelect;
-                        _violetPalette.MouseLeftButtonUp += OnVioletSelect;
-                        _bluePalette.MouseLeftButtonUp += OnBlueSelect;
-                        _greenPalette.MouseLeftButtonUp += OnGreenSelect;
+                            // Set up color selectors
+                            _blackPalette.MouseLeftButtonUp += OnBlackSelect;
+                            _yellowPalette.MouseLeftButtonUp += OnYellowSelect;
+                            _brownPalette.MouseLeftButtonUp += OnBrownSelect;
+                            _redPalette.MouseLeftButtonUp += OnRedSelect;
+                            _violetPalette.MouseLeftButtonUp += OnVioletSelect;
+                            _bluePalette.MouseLeftButtonUp += OnBlueSelect;
+                            _greenPalette.MouseLeftButtonUp += OnGreenSelect;
+                        }));
                         break;
 
                     // Create a new path
