@@ -37,11 +37,13 @@ namespace DrawServer {
                         _clients.Add(e.Connection);
                         e.Connection.MessageReceived += new ConnectionMessageEventHandler(OnConnectionMessage);
 
-                        foreach (System.Collections.Generic.KeyValuePair<int,string> pair in _clientIDs) {
-                            Message message = new Message("AddOtherPointers");
-                            message.AddField("client", pair.Key);
-                            message.AddField("fill", pair.Value);
-                            _server.BroadcastMessage(message, _clients.Where(client => client != e.Connection).ToList());
+                        lock (_clientIDs) {
+                            foreach (System.Collections.Generic.KeyValuePair<int,string> pair in _clientIDs) {
+                                Message message = new Message("AddOtherPointers");
+                                message.AddField("client", pair.Key);
+                                message.AddField("fill", pair.Value);
+                                _server.BroadcastMessage(message, _clients.Where(client => client != e.Connection).ToList());
+                            }
                         }
                         
                         // Redraw all of the current paths to the new client
@@ -75,7 +77,9 @@ namespace DrawServer {
                     case "OnConnect":
                         int clientID = msg.GetIntField("client");
                         msg.AddField("fill", System.Windows.Media.Brushes.Black.ToString());
-                        _clientIDs[clientID] = System.Windows.Media.Brushes.Black.ToString();
+                        lock (_clientIDs) {
+                            _clientIDs[clientID] = System.Windows.Media.Brushes.Black.ToString();
+                        }
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "MoveTelepointer":
@@ -84,20 +88,28 @@ namespace DrawServer {
                     case "ColorSelect":
                         int client = msg.GetIntField("client");
                         string fill = msg.GetStringField("fill");
-                        _clientIDs[client] = fill;
+                        lock (_clientIDs) {
+                            _clientIDs[client] = fill;
+                        }
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "StartPath":
                         _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
-                        _drawnPaths.Add(msg);
+                        lock (_drawnPaths) {
+                            _drawnPaths.Add(msg);
+                        }
                         break;
                     case "ContinuePath":
                         _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
-                        _drawnPaths.Add(msg);
+                        lock (_drawnPaths) {
+                            _drawnPaths.Add(msg);
+                        }
                         break;
                     case "Clear":
                         _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
-                        _drawnPaths.Clear();
+                        lock (_drawnPaths) {
+                            _drawnPaths.Clear();
+                        }
                         break;
                     default:
                         break;
@@ -112,8 +124,10 @@ namespace DrawServer {
         }
 
         private void RedrawPath(Connection newClient) {
-            foreach (Message message in _drawnPaths) {
-                _server.BroadcastMessage(message, _clients.Where(client => client != newClient).ToList());
+            lock (_drawnPaths) {
+                foreach (Message message in _drawnPaths) {
+                    _server.BroadcastMessage(message, _clients.Where(client => client != newClient).ToList());
+                }
             }
         }
     }
