@@ -109,9 +109,13 @@ namespace IncrementorServer
                     case "IncrementMessage":
                         // could look at value to determine 
                         // amount to increment instead of just
-                        // incrementing by one
-                        _valueToIncrement++;
-                        SendIncrementedValue();
+                        // incrementing by one. The lock is the one a new connection's send of
+                        // the value is made under, so each value is counted and sent in turn.
+                        lock (_clients)
+                        {
+                            _valueToIncrement++;
+                            SendIncrementedValue();
+                        }
                         break;
                 }
             }

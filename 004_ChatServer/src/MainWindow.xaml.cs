@@ -93,15 +93,18 @@ namespace ChatServer
                         string username = msg.GetStringField("username");
                         
                         // Add the user to the online users list if they're not already there
-                        if (!_onlineUsers.Contains(username))
+                        lock (_onlineUsers)
                         {
-                            _onlineUsers.Add(username);
-                            
-                            // Forward the user online message
-                            _server.BroadcastMessage(msg, (Connection)sender);
-                            
-                            // Update the UI
-                            UpdateClientList();
+                            if (!_onlineUsers.Contains(username))
+                            {
+                                _onlineUsers.Add(username);
+                                
+                                // Forward the user online message
+                                _server.BroadcastMessage(msg, (Connection)sender);
+                                
+                                // Update the UI
+                                UpdateClientList();
+                            }
                         }
                         break;
                         
@@ -114,15 +117,18 @@ namespace ChatServer
                         string userToRemove = msg.GetStringField("username");
                         
                         // Remove the user from the online users list
-                        if (_onlineUsers.Contains(userToRemove))
+                        lock (_onlineUsers)
                         {
-                            _onlineUsers.Remove(userToRemove);
-                            
-                            // Forward the user offline message
-                            _server.BroadcastMessage(msg, (Connection)sender);
-                            
-                            // Update the UI
-                            UpdateClientList();
+                            if (_onlineUsers.Contains(userToRemove))
+                            {
+                                _onlineUsers.Remove(userToRemove);
+                                
+                                // Forward the user offline message
+                                _server.BroadcastMessage(msg, (Connection)sender);
+                                
+                                // Update the UI
+                                UpdateClientList();
+                            }
                         }
                         break;
                }
