@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using GroupLab.iNetwork;
@@ -26,7 +25,7 @@ public class ChatRelayTest
                 {
                     if (msg.Name == "ChatMessage")
                     {
-                        server.BroadcastMessage(msg, (List<Connection>)null);
+                        server.BroadcastMessage(msg, null);
                     }
                 };
                 connected.Signal();

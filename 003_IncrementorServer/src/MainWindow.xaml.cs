@@ -136,7 +136,7 @@ namespace IncrementorServer
             GroupLab.iNetwork.Message msg = new GroupLab.iNetwork.Message("ValueIncremented");
             msg.AddField("value", _valueToIncrement);
 
-            _server.BroadcastMessage(msg, (List<Connection>)null);
+            _server.BroadcastMessage(msg, null);
         }
     }
 }

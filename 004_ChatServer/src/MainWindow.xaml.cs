@@ -110,7 +110,7 @@ namespace ChatServer
                         
                     case "ChatMessage":
                         // Broadcast chat messages to all connected clients
-                        _server.BroadcastMessage(msg, (List<Connection>)null);
+                        _server.BroadcastMessage(msg, null);
                         break;
                         
                     case "UserOffline":

@@ -51,7 +51,7 @@ namespace DrawServer {
 
                         // Broadcast that the client has permission to draw
                         Message allowDrawingMessage = new Message("AllowToDraw");
-                        _server.BroadcastMessage(allowDrawingMessage, (System.Collections.Generic.List<Connection>)null);
+                        _server.BroadcastMessage(allowDrawingMessage, null);
 
                         this.Dispatcher.Invoke(new Action(() => {
                             _clientsList.Items.Add(e.Connection);
@@ -83,7 +83,7 @@ namespace DrawServer {
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "MoveTelepointer":
-                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
+                        _server.BroadcastMessage(msg, null);
                         break;
                     case "ColorSelect":
                         int client = msg.GetIntField("client");
@@ -94,19 +94,19 @@ namespace DrawServer {
                         _server.BroadcastMessage(msg, ((Connection)sender));
                         break;
                     case "StartPath":
-                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
+                        _server.BroadcastMessage(msg, null);
                         lock (_drawnPaths) {
                             _drawnPaths.Add(msg);
                         }
                         break;
                     case "ContinuePath":
-                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
+                        _server.BroadcastMessage(msg, null);
                         lock (_drawnPaths) {
                             _drawnPaths.Add(msg);
                         }
                         break;
                     case "Clear":
-                        _server.BroadcastMessage(msg, (System.Collections.Generic.List<Connection>)null);
+                        _server.BroadcastMessage(msg, null);
                         lock (_drawnPaths) {
                             _drawnPaths.Clear();
                         }

@@ -111,7 +111,11 @@ namespace GroupLab.iNetwork.Tcp
             }
         }
 
-        public void BroadcastMessage(Message msg, Connection exclude)
+        /// <summary>
+        /// Sends to every client but the one given. Generic so that a null exclude, which names
+        /// no type, binds to the list form.
+        /// </summary>
+        public void BroadcastMessage<TConnection>(Message msg, TConnection exclude) where TConnection : Connection
         {
             BroadcastMessage(msg, new List<Connection> { exclude });
         }
