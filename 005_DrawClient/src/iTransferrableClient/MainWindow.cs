@@ -141,7 +141,7 @@ namespace iTransferrableClient
         {
             // Check if [Enter] button is clicked when user is entering username, once discovery
             // has set _connection
-            if ((e.Key == Key.Return || e.Key == Key.Return) && _connection != null)
+            if ((e.Key == Key.Enter || e.Key == Key.Return) && _connection != null)
             {
                 // The name is taken as typed; an empty box still joins with an empty username.
                 _username = _usernameTextbox.Text;
@@ -186,7 +186,7 @@ namespace iTransferrableClient
         private void OnMessageEntered(object sender, System.Windows.Input.KeyEventArgs e)
         {
             // Check if [Enter] button is clicked when user is entering a message
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Enter || e.Key == Key.Return)
             {
                 SendMessage();
             }
