@@ -43,7 +43,7 @@ public class ChatRelayTest
 
             // As iTransferrableClient's SendMessage sends it.
             Message chat = new Message("ChatMessage");
-            chat.AddField("chatmsg", new ChatMessage("alice", "hello bob") as object);
+            chat.AddField("chatmsg", new ChatMessage("alice", "hello bob"));
             alice.SendMessage(chat);
 
             Message relayed = await received.Task.WaitAsync(Timeout);

@@ -219,8 +219,8 @@ namespace iTransferrableClient
             {
                 ChatMessage chatmsg = new ChatMessage(_username, usertext);
                 Message msg = new Message("ChatMessage");
-                // Passed as object so the field is serialized through ChatMessage's GetStreamData.
-                msg.AddField("chatmsg", chatmsg as object);
+                // The field is serialized through ChatMessage's GetStreamData.
+                msg.AddField("chatmsg", chatmsg);
                 _connection.SendMessage(msg);
 
                 // The box is cleared only after the send call returns.
