@@ -140,9 +140,9 @@ namespace ChatClient
                 _sendButton.Click += OnSendButtonClick;
 
                 // send that someone is online so that the server can track who's all online 
-                Message pose = new Message("UserOnline");
-                pose.AddField("username", _username);
-                _connection.SendMessage(pose);
+                Message msg = new Message("UserOnline");
+                msg.AddField("username", _username);
+                _connection.SendMessage(msg);
 
             }
         }
@@ -184,10 +184,10 @@ namespace ChatClient
                 return;
             }
 
-            Message pose = new Message("UserOffline");
+            Message msg = new Message("UserOffline");
             // _username is still null if the window closes before a name was entered.
-            pose.AddField("username", _username);
-            _connection.SendMessage(pose);
+            msg.AddField("username", _username);
+            _connection.SendMessage(msg);
 
         }
 
@@ -201,19 +201,19 @@ namespace ChatClient
             if (messageString != null && messageString != "")
             {
                 // Create a new message; "ChatMessage" is its name.
-                Message pose = new Message("ChatMessage");
+                Message msg = new Message("ChatMessage");
 
                 // We can "store" variables on a message object by adding fields to it. These are also
                 // strongly typed. If you wish to retrieve the fields on a message object, you can use
                 // msg.GetIntField(...), msg.GetStringField(...), msg.GetBoolField(...), msg.GetDoubleField(...)
                 // and msg.GetFloatField(...).
-                pose.AddField("username", _username);
+                msg.AddField("username", _username);
                 // The field names "username" and "text" must match what OnMessageReceived reads
                 // for "ChatMessage".
-                pose.AddField("text", messageString);
+                msg.AddField("text", messageString);
 
                 // Send the message object to your peer over the network.
-                _connection.SendMessage(pose);
+                _connection.SendMessage(msg);
 
                 // Reset the message text box in our own program.
                 _messageText.Text = "";
