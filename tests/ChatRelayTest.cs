@@ -20,7 +20,7 @@ public class ChatRelayTest
         {
             if (e.ConnectionEvent == ConnectionEvents.NewConnection)
             {
-                // As 004_ChatServer relays a "ChatMessage" to every client.
+                // As ChatServer relays a "ChatMessage" to every client.
                 e.Connection.MessageReceived += (client, msg) =>
                 {
                     if (msg.Name == "ChatMessage")
